@@ -32,7 +32,7 @@ namespace NorriLin.SerialTerminal
             Console.WriteLine("Available Serial Ports on this System:");
             foreach (var port in SerialTransactor.GetPortNames())
             {
-                Console.WriteLine((port));
+                Console.WriteLine(port);
             }
 
             Console.WriteLine("");
