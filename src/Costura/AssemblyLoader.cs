@@ -180,8 +180,7 @@ currentDomain.AssemblyResolve += AssemblyLoader.resolveHandler;
 
 [System.Security.SecuritySafeCritical]
 private static Assembly OnAssemblyResolve(object sender, ResolveEventArgs e) {
-Assembly result = AssemblyLoader.ResolveAssembly(e.Name);
-return result;
+return AssemblyLoader.ResolveAssembly(e.Name);
 }
     }
 }
