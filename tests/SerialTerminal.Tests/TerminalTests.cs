@@ -79,7 +79,7 @@ namespace NorriLin.SerialTerminal.Tests
         {
             var run = Run(Loopback, "9", "9600");
 
-            Assert.Contains("Fatal Error: " + NL, run.Output + Root + run.ExitCode);
+            Assert.Contains("Fatal Error: " + NL, run.Output);
             Assert.Contains("Depth (0):", run.Output);
             Assert.EndsWith("Press any key to exit." + NL, run.Output);
             Assert.DoesNotContain("successfully opened", run.Output);
